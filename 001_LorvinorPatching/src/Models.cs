@@ -51,6 +51,14 @@ public sealed record InstallState(
     string BuildId,
     DateTime Checked)
 {
+    /// <summary>A fresh install, with nothing recorded yet.</summary>
+    public InstallState() : this("", "", "", default) { }
+
+    // Settable so an update can record the build it installed on the state it loaded.
+    public string Channel { get; set; } = Channel;
+    public string Version { get; set; } = Version;
+    public string BuildId { get; set; } = BuildId;
+
     /// <summary>
     /// Ordinal keys match the ordinal file ordering used at publish, so paths differing only in
     /// case stay distinct entries.
@@ -63,6 +71,22 @@ public sealed record InstallState(
 /// changed.
 /// </summary>
 public sealed record InstalledFile(long Size, long LastWriteUtcTicks, string Hash);
+
+public static class Hashing
+{
+    /// <summary>Shares the file with its other readers and writers, so a running game doesn't block it.</summary>
+    public static FileStream OpenRead(string path) =>
+        new(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 20);
+
+    /// <summary>Lowercase hex, the form the manifests are written in; a byte[] converts to the span.</summary>
+    public static string Sha256(ReadOnlySpan<byte> data) => Convert.ToHexStringLower(SHA256.HashData(data));
+
+    public static string Sha256File(string path)
+    {
+        using var stream = OpenRead(path);
+        return Convert.ToHexStringLower(SHA256.HashData(stream));
+    }
+}
 
 public static class Json
 {
