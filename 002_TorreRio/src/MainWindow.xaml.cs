@@ -35,13 +35,22 @@ public partial class MainWindow : Window
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         SelfUpdater.CleanUp();
-        // True means the new launcher has already been started in this one's place.
-        if (await SelfUpdater.TryUpdateAsync(_source, _args, ShowProgress(), CancellationToken.None))
+        bool replaced = false;
+        try
         {
-            Close();
-            return;
+            // True means the new launcher has already been started in this one's place.
+            replaced = await SelfUpdater.TryUpdateAsync(_source, _args, ShowProgress(), CancellationToken.None);
         }
+        finally
+        {
+            // A self-update that failed (App shows why) still leaves the game's channels to the player.
+            if (replaced) Close();
+            else ShowChannels();
+        }
+    }
 
+    private void ShowChannels()
+    {
         ChannelBox.ItemsSource = _config.Channels;
         // Selecting the saved channel, or else the first, loads it through OnChannelChanged.
         ChannelBox.SelectedItem = _config.Channels.FirstOrDefault(c => c.Id == _settings.Channel)
