@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         _source = new HttpContentSource(_config.Store, _settings.GetKey());
         VersionText.Text = $"{_config.VersionLabel}\nLauncher {LauncherConfig.LauncherVersion}";
         InstallRootBox.Text = _settings.InstallRoot ?? "";
-        DefaultRootText.Text = "Empty: " + LauncherSettings.DefaultInstallRoot;
+        DefaultRootText.Text = "Left empty, the game goes to " + LauncherSettings.DefaultInstallRoot;
         KeyBox.Password = _settings.GetKey() ?? "";
         Loaded += OnLoaded;
     }
