@@ -24,11 +24,12 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         _config = LauncherConfig.Load(_args);
-        _source = new HttpContentSource(_config.Store, _settings.GetKey());
+        string? key = _settings.GetKey();
+        _source = new HttpContentSource(_config.Store, key);
         VersionText.Text = $"{_config.VersionLabel}\nLauncher {LauncherConfig.LauncherVersion}";
         InstallRootBox.Text = _settings.InstallRoot ?? "";
         DefaultRootText.Text = "Left empty, the game goes to " + LauncherSettings.DefaultInstallRoot;
-        KeyBox.Password = _settings.GetKey() ?? "";
+        KeyBox.Password = key ?? "";
         Loaded += OnLoaded;
     }
 
