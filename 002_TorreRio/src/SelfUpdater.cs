@@ -54,19 +54,21 @@ public static class SelfUpdater
 
         string? newExe = updater.InstalledExe();
         if (newExe is null) return false;
+        bool moved = false;
         try
         {
             // The running EXE is renamed rather than overwritten, because Windows locks its
             // contents but allows the rename. The ".old" file is deleted later by CleanUp.
             File.Move(exePath, exePath + ".old", overwrite: true);
+            moved = true;
             File.Copy(newExe, exePath, overwrite: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // The rollback runs only when the move succeeded and the copy did not, so a launcher
-            // EXE is never lost.
-            if (!File.Exists(exePath) && File.Exists(exePath + ".old"))
-                File.Move(exePath + ".old", exePath); // roll back if the copy failed mid-way
+            // The rollback runs whenever the move succeeded and the copy did not, replacing a copy
+            // left part-written, so a launcher EXE is never lost.
+            if (moved)
+                File.Move(exePath + ".old", exePath, overwrite: true); // roll back if the copy failed mid-way
             return false;
         }
 
