@@ -26,12 +26,12 @@ public partial class App : Application
 
         // With --preview no dialog is shown and the process exits with code 1, so a run without a
         // player still ends.
-        bool WasSelfTest = Environment.GetCommandLineArgs().Contains("--preview");
-        if (!WasSelfTest)
+        bool preview = Environment.GetCommandLineArgs().Contains("--preview");
+        if (!preview)
             MessageBox.Show("Something went wrong:\n\n" + e.Exception.Message +
                             "\n\nDetails were written to " + LogPath,
                             "TorreRio", MessageBoxButton.OK, MessageBoxImage.Error);
-        if (WasSelfTest)
+        if (preview)
             Current.Shutdown(1);
     }
 

@@ -21,30 +21,30 @@ public sealed class LauncherConfig
     {
         get
         {
-            Version? V = Assembly.GetExecutingAssembly().GetName().Version;
-            return V is null ? "0.0.0" : $"{V.Major}.{V.Minor}.{V.Build}";
+            Version? version = Assembly.GetExecutingAssembly().GetName().Version;
+            return version is null ? "0.0.0" : $"{version.Major}.{version.Minor}.{version.Build}";
         }
     }
 
     public static LauncherConfig Load(string[] args)
     {
-        LauncherConfig Config = new();
-        string ConfigFile = Path.Combine(AppContext.BaseDirectory, "launcher.json");
-        if (File.Exists(ConfigFile))
+        LauncherConfig config = new();
+        string configFile = Path.Combine(AppContext.BaseDirectory, "launcher.json");
+        if (File.Exists(configFile))
             try
             {
                 // Malformed JSON keeps the built-in defaults, and a file that deserializes to null
                 // keeps them as well.
-                Config = JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllBytes(ConfigFile), Json.Options) ?? Config;
+                config = JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllBytes(configFile), Json.Options) ?? config;
             }
             catch (JsonException) { }
 
         // The override applies even without a config file; a trailing --store with no value is
         // ignored.
-        int StoreArg = Array.IndexOf(args, "--store");
-        if (StoreArg >= 0 && StoreArg + 1 < args.Length)
-            Config = Config.With(args[StoreArg + 1]);
-        return Config;
+        int storeArg = Array.IndexOf(args, "--store");
+        if (storeArg >= 0 && storeArg + 1 < args.Length)
+            config = config.With(args[storeArg + 1]);
+        return config;
     }
 
     /// <summary>

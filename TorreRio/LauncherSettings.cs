@@ -26,10 +26,10 @@ public sealed class LauncherSettings
         {
             // The same entropy bytes and CurrentUser scope must be used as in SetKey, or every
             // stored key fails to decrypt.
-            byte[] Plain = ProtectedData.Unprotect(Convert.FromBase64String(ProtectedKey), KeyEntropy, DataProtectionScope.CurrentUser);
-            return Encoding.UTF8.GetString(Plain);
+            byte[] plain = ProtectedData.Unprotect(Convert.FromBase64String(ProtectedKey), KeyEntropy, DataProtectionScope.CurrentUser);
+            return Encoding.UTF8.GetString(plain);
         }
-        catch (Exception E) when (E is CryptographicException or FormatException)
+        catch (Exception ex) when (ex is CryptographicException or FormatException)
         {
             // Callers cannot tell an undecryptable key from no key; both yield null.
             return null;        // Corrupt or copied from another profile — treat as unset.
@@ -62,7 +62,7 @@ public sealed class LauncherSettings
             // and key until the next Save.
             return File.Exists(FilePath) ? Json.Parse<LauncherSettings>(File.ReadAllBytes(FilePath)) : new();
         }
-        catch (Exception E) when (E is IOException or JsonException or InvalidDataException)
+        catch (Exception ex) when (ex is IOException or JsonException or InvalidDataException)
         {
             return new();
         }
