@@ -16,7 +16,7 @@ public static class SelfUpdater
     /// <summary>Deletes a stale ".old" copy of the launcher EXE left behind by a previous self-update.</summary>
     public static void CleanUp()
     {
-        string? old = Environment.ProcessPath + ".old";
+        string old = Environment.ProcessPath + ".old";
         try { if (File.Exists(old)) File.Delete(old); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
@@ -74,9 +74,8 @@ public static class SelfUpdater
 
         // Any earlier "--updated" is removed before exactly one is appended, so the arguments
         // don't pile up across restarts.
-        IEnumerable<string> args2 = args.Where(a => a != "--updated");
         Process.Start(new ProcessStartInfo(exePath) { UseShellExecute = false,
-            Arguments = string.Join(' ', args2.Append("--updated").Select(Quote)) });
+            Arguments = string.Join(' ', args.Where(a => a != "--updated").Append("--updated").Select(Quote)) });
         return true;
     }
 
