@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Security.Cryptography;
 
 namespace Lorvinor.Patching;
 
@@ -70,8 +70,7 @@ public static class ReleasePublisher
                 var f = files[i];
                 // Each file's chunk list is built by one worker only, so a plain List is enough.
                 var chunks = new List<ManifestChunk>();
-                using var fileHash = System.Security.Cryptography.IncrementalHash.CreateHash(
-                    System.Security.Cryptography.HashAlgorithmName.SHA256);
+                using var fileHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 long size = 0;
                 using var stream = Hashing.OpenRead(Path.Combine(buildDir, f));
                 Chunker.Split(
@@ -101,7 +100,7 @@ public static class ReleasePublisher
 
         // BuildId must sort newer-last on both filesystems and be unique even
         // when two builds of the same version are published.
-        var buildId = $"{o.Version}-{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(3))}";
+        var buildId = $"{o.Version}-{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(3))}";
 
         var manifest = new BuildManifest(
             1,

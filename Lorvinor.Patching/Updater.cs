@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net.Http.Headers;
@@ -126,7 +127,7 @@ public sealed class Updater
         {
             return File.Exists(StatePath) ? Json.Parse<InstallState>(File.ReadAllBytes(StatePath)) : new InstallState();
         }
-        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or InvalidDataException)
+        catch (Exception ex) when (ex is IOException or JsonException or InvalidDataException)
         {
             return new InstallState();
         }
@@ -329,7 +330,7 @@ public sealed class Updater
         {
             if (File.Exists(LastManifestPath)) installed = Json.Parse<BuildManifest>(File.ReadAllBytes(LastManifestPath));
         }
-        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException) { }
+        catch (Exception ex) when (ex is IOException or JsonException) { }
 
         foreach (var file in installed?.Files ?? new List<ManifestFile>())
         {
